@@ -13,8 +13,9 @@ namespace defendr.Core
 
         private const string RepoOwner = "ralrotixtech"; 
         private const string RepoName = "defendr_new";
+        private static readonly string? UpdateUrl = Environment.GetEnvironmentVariable("DEFENDR_UPDATE_URL");
         
-        private static string VersionUrl => $"https://raw.githubusercontent.com/{RepoOwner}/{RepoName}/main/version.txt?t={DateTime.Now.Ticks}";
+        private static string VersionUrl => $"{UpdateUrl ?? "https://raw.githubusercontent.com"}/{RepoOwner}/{RepoName}/main/version.txt?t={DateTime.Now.Ticks}";
 
         public static async Task CheckForUpdates()
         {
@@ -68,7 +69,7 @@ namespace defendr.Core
             {
                 Logger.LogSystem("Rodando do local correto. Iniciando Update Padrão.");
                 // Update Normal (existente)
-                string url = $"https://github.com/{RepoOwner}/{RepoName}/releases/download/v{versionTag}/defendr.exe";
+                string url = $"{UpdateUrl ?? "https://github.com"}/{RepoOwner}/{RepoName}/releases/download/v{versionTag}/defendr.exe";
                 await PerformStandardUpdate(client, url);
             }
             else
@@ -76,7 +77,7 @@ namespace defendr.Core
                 Logger.LogSystem("Rodando fora de Program Files. Iniciando Migração/Instalação.");
                 MessageBox.Show("Para concluir a atualização, o Defendr será instalado/atualizado na pasta correta do sistema (Program Files).", "Configurando Proteção", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 
-                string url = $"https://github.com/{RepoOwner}/{RepoName}/releases/download/v{versionTag}/DefendrSetup.exe";
+                string url = $"{UpdateUrl ?? "https://github.com"}/{RepoOwner}/{RepoName}/releases/download/v{versionTag}/DefendrSetup.exe";
                 await PerformMigration(client, url);
             }
         }
