@@ -27,7 +27,7 @@ namespace defendr
                 var client = await listener.AcceptTcpClientAsync();
                 _ = Task.Run(async () =>
                 {
-                    var stream = client.GetStream();
+                    using var stream = client.GetStream();
                     await stream.ReadAsync(new byte[8192], 0, 8192);
                     await BlockPage.SendAsync(stream);
                 });

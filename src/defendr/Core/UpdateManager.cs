@@ -13,7 +13,11 @@ namespace defendr.Core
 
         private const string RepoOwner = "ralrotixtech"; 
         private const string RepoName = "defendr_new";
+#if DEBUG
         private static readonly string? UpdateUrl = Environment.GetEnvironmentVariable("DEFENDR_UPDATE_URL");
+#else
+        private static readonly string? UpdateUrl = null;
+#endif
         
         private static string VersionUrl => $"{UpdateUrl ?? "https://raw.githubusercontent.com"}/{RepoOwner}/{RepoName}/main/version.txt?t={DateTime.Now.Ticks}";
 
